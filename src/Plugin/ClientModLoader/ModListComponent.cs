@@ -50,7 +50,7 @@ public class ModListComponent : IRenderComponent
     {
         using var client = new HttpClient();
 
-        var whitelist = await client.GetFromJsonAsync<Whitelist>("https://downloads.example/CringeLauncher/mods.json");
+        var whitelist = await client.GetFromJsonAsync<Whitelist>(Environment.GetEnvironmentVariable("MODS_WHITELIST_URL") ?? "https://downloads.example/CringeLauncher/mods.json");
 
         if (whitelist == null)
             return;
@@ -328,6 +328,7 @@ public class ModListComponent : IRenderComponent
         {
             SteamUGC.SetSearchText(handle, _searchQuery);
             SteamUGC.SetReturnLongDescription(handle, true);
+            SteamUGC.SetLanguage(handle, MapLanguage(MyLanguage.CurrentLanguage));
 
             // Only the whitelisted Ids are queried, and the search text narrows them on the Steam
             // side.
