@@ -84,9 +84,5 @@ sealed class Game : IDisposable
         return ImGui.Screen;
     }
 
-    public void Dispose()
-    {
-        _server.Close();
-        ImGui.Hover(null);
-    }
+    public void Dispose() => _server.Close();
 }

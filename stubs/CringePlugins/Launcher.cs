@@ -25,7 +25,11 @@ namespace CringePlugins.Render
 
         public static RenderHandler Current { get; private set; } = null!;
 
-        public RenderHandler() => Current = this;
+        public RenderHandler()
+        {
+            ImGui.CreateContext();
+            Current = this;
+        }
 
         public void RegisterComponent(IRenderComponent component) => _components.Add(component);
 

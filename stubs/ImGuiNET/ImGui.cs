@@ -74,6 +74,15 @@ public static unsafe class ImGui
     /// <summary>The mouse stays over the item with this label until another hover.</summary>
     public static void Hover(string? label) => _hover = label;
 
+    /// <summary>A fresh context: no input, tabs or window sizes kept from before.</summary>
+    public static void CreateContext()
+    {
+        WindowWidths.Clear();
+        OpenTabs.Clear();
+        TabLabels.Clear();
+        _click = _hover = _typeLabel = _typeText = null;
+    }
+
     public static void NewFrame()
     {
         Lines.Clear();
