@@ -42,12 +42,12 @@ public class InjectionTests
     }
 
     [Fact]
-    public void AClientJoiningAWorldGetsTheInstalledModAndItsDependency()
+    public async Task AClientJoiningAWorldGetsTheInstalledModAndItsDependency()
     {
         using var game = InstallDrillPack(server: false);
         var world = World(3001);
         var total = 0;
-        MyWorkshop.DownloadModsAsync(world, (count, _) => total = count).Wait();
+        await MyWorkshop.DownloadModsAsync(world, (count, _) => total = count);
 
         Assert.Equal(2, total);
         Assert.Equal("3001 Planet Pack [3002], 3002 Planet Textures []", Show(world));
@@ -64,22 +64,22 @@ public class InjectionTests
     }
 
     [Fact]
-    public void AFailedDownloadMergesNothingAndLoadsTheInstalledModBare()
+    public async Task AFailedDownloadMergesNothingAndLoadsTheInstalledModBare()
     {
         using var game = InstallDrillPack(server: false);
         var world = World(3001, 4040);
-        MyWorkshop.DownloadModsAsync(world, (_, _) => { }).Wait();
+        await MyWorkshop.DownloadModsAsync(world, (_, _) => { });
 
         Assert.Equal("3001 Steam, 4040 Steam", Show(world));
         Assert.Equal("3001 Steam, 4040 Steam, 1005 Steam", Load(world));
     }
 
     [Fact]
-    public void AnInstalledModTheWorldListsIsNotAddedTwice()
+    public async Task AnInstalledModTheWorldListsIsNotAddedTwice()
     {
         using var game = InstallDrillPack(server: false);
         var world = World(1005);
-        MyWorkshop.DownloadModsAsync(world, (_, _) => { }).Wait();
+        await MyWorkshop.DownloadModsAsync(world, (_, _) => { });
         Assert.Equal(Injected, Load(world));
     }
 }
