@@ -50,13 +50,14 @@ public class RichTextTests
             [spoiler]secret[/spoiler]
             [hr][/hr]
             [foo] stays
+            [bar][b]tag[/b] after
             """);
         ImGui.Hover(null);
 
         Assert.Equal(
             ["(24px) Title", "Some  bold  and  italic", "", "* first item that is long enough to wrap", "  here", "* second",
              "", "", "", "1. one", "2. two", "", "", "site <https://example.com>", "", "[image 0 1x1]", "",
-             "[https://example.com/b.png: image 0 1x1]", "", "[spoilerButton0]", "", new string('-', 40), "", "foo stays",
+             "[https://example.com/b.png: image 0 1x1]", "", "[spoilerButton0]", "", new string('-', 40), "", "foo  stays", "bar tag  after",
              "tooltip: Open 'https://example.com/big'"],
             screen.Skip(1));
     }
@@ -78,16 +79,16 @@ public class RichTextTests
     [Fact]
     public void SpoilerStaysRevealedWhileItsTextIsShown()
     {
-        const string text = "[spoiler]secret[/spoiler]";
+        const string text = "[spoiler]secret[/spoiler] [spoiler]other[/spoiler]";
         ImGui.Hover("spoilerButton0");
-        Assert.Equal(["[spoilerButton0]", "tooltip: Click to reveal"], Frame(text).Skip(1));
+        Assert.Equal(["[spoilerButton0]", " [spoilerButton1]", "tooltip: Click to reveal"], Frame(text).Skip(1));
         ImGui.Hover(null);
 
         ImGui.Click("spoilerButton0");
-        Assert.Equal(["[spoilerButton0]", "secret"], Frame(text).Skip(1));
-        Assert.Equal(["[spoilerButton0]", "secret"], Frame(text).Skip(1));
+        Assert.Equal(["[spoilerButton0]", "secret   [spoilerButton1]"], Frame(text).Skip(1));
+        Assert.Equal(["[spoilerButton0]", "secret   [spoilerButton1]"], Frame(text).Skip(1));
 
         Frame("other text");
-        Assert.Equal(["[spoilerButton0]"], Frame(text).Skip(1));
+        Assert.Equal(["[spoilerButton0]", " [spoilerButton1]"], Frame(text).Skip(1));
     }
 }

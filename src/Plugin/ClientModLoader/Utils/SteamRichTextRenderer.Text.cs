@@ -9,10 +9,10 @@ namespace Plugin.ClientModLoader.Utils;
 public static partial class SteamRichTextRenderer
 {
     /// <summary>
-    /// Spoiler states by spoiler level; they belong to the last rendered text and are cleared when
+    /// Spoiler states by spoiler number; they belong to the last rendered text and are cleared when
     /// another text is rendered.
     /// </summary>
-    static readonly bool[] SpoilerStates = new bool[Header3FontScale + 1];
+    static bool[] _spoilerStates = [];
     static string? _lastText;
 
     /// <summary>
@@ -24,11 +24,12 @@ public static partial class SteamRichTextRenderer
         if (text != _lastText)
         {
             _lastText = text;
-            Array.Clear(SpoilerStates);
+            _spoilerStates = new bool[text.AsSpan().Count("[spoiler]")];
         }
 
         Span<FormattingType> stack = stackalloc FormattingType[Header3FontScale + 1];
-        var ctx = new Context(stack, SpoilerStates, imageService);
+        Span<int> spoilerIds = stackalloc int[Header3FontScale + 1];
+        var ctx = new Context(stack, _spoilerStates, imageService) { SpoilerIds = spoilerIds };
         try
         {
             WriteInternal(text, ref ctx);
@@ -62,8 +63,15 @@ public static partial class SteamRichTextRenderer
     ref partial struct Context
     {
         /// <summary>
+        /// The number of the open spoiler at each level; spoilers are numbered in the order they open.
+        /// </summary>
+        public Span<int> SpoilerIds;
+        int _spoilerCount;
+
+        /// <summary>
         /// Records the type and does what Pop undoes: a font for headers, bold and italic, the next
-        /// spoiler level, or a bullet or the next number before a list item, on the same line.
+        /// spoiler level with the spoiler's number, or a bullet or the next number before a list
+        /// item, on the same line.
         /// </summary>
         public void Push(FormattingType type, ReadOnlySpan<char> arg)
         {
@@ -86,7 +94,7 @@ public static partial class SteamRichTextRenderer
                     ImGui.PushFont(ImGui.GetFont(), ImGui.GetFontSize());
                     break;
                 case FormattingType.Spoiler:
-                    SpoilerIndex++;
+                    SpoilerIds[++SpoilerIndex] = _spoilerCount++;
                     break;
                 case FormattingType.Bullet:
                     // The innermost list decides between a bullet and a number.

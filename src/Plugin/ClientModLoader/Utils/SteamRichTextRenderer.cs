@@ -35,8 +35,8 @@ public static partial class SteamRichTextRenderer
                 var end = str[index..].IndexOf(']');
                 if (end == -1) throw new InvalidMarkdownException("Invalid markdown");
                 end += index;
-                // i moves past the ']' now; it is overwritten below when a known tag consumes its
-                // closing tag.
+                // i moves past the ']' now; it is overwritten below, past the closing tag of a known
+                // tag or back onto the ']' of an unknown one.
                 i = end + 1;
                 var rawTag = str[(index + 1)..end];
                 var tag = ParseFormattingType(rawTag, out var arg);
@@ -102,6 +102,8 @@ public static partial class SteamRichTextRenderer
                     // An unknown tag such as "[foo]" is drawn as its inner text "foo", without the
                     // brackets.
                     UnformattedText(ref ctx, str[(index + 1)..end]);
+                    // The loop's i++ then lands just after the ']'.
+                    i = end;
                 }
                 // The next tag position is kept as an absolute index; str.Length means there is no
                 // further tag, so the rest is drawn as plain text.
@@ -209,8 +211,8 @@ public static partial class SteamRichTextRenderer
             // disabled color otherwise.
             var color = ImGui.IsMouseHoveringRect(rectMin, rectMin + size) && !state ? ImGui.GetColorU32(ImGuiCol.Text) : ImGui.GetColorU32(ImGuiCol.TextDisabled);
             drawList.AddRectFilled(rectMin, rectMin + size, color);
-            // The button ID includes SpoilerIndex so that each spoiler level gets its own button.
-            if (ImGui.InvisibleButton($"spoilerButton{ctx.SpoilerIndex}", size))
+            // The button ID includes the spoiler's number so that each spoiler gets its own button.
+            if (ImGui.InvisibleButton($"spoilerButton{ctx.SpoilerIds[ctx.SpoilerIndex]}", size))
             {
                 state = true;
             }
@@ -435,7 +437,7 @@ public static partial class SteamRichTextRenderer
         /// <summary>
         /// Valid only while SpoilerIndex &gt;= 0, which means inside a spoiler.
         /// </summary>
-        public ref bool SpoilerState => ref _spoilerStates[SpoilerIndex];
+        public ref bool SpoilerState => ref _spoilerStates[SpoilerIds[SpoilerIndex]];
 
         public void Pop()
         {
