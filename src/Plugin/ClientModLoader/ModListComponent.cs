@@ -136,7 +136,7 @@ public class ModListComponent : IRenderComponent
 
             ImGui.BeginChild("List", new Vector2(400, 0), ImGuiChildFlags.Borders | ImGuiChildFlags.ResizeX);
 
-            if (ImGui.BeginTable("AvailableModsTable", 3, ImGuiTableFlags.Resizable
+            if (ImGui.BeginTable("AvailableModsTable", 2, ImGuiTableFlags.Resizable
                                                           | ImGuiTableFlags.SizingStretchProp
                                                           | ImGuiTableFlags.ScrollY))
             {
@@ -320,13 +320,14 @@ public class ModListComponent : IRenderComponent
         if (handle.m_UGCQueryHandle == ulong.MaxValue)
             throw new Exception("Failed to create UGC request");
 
-        // This is captured before the await, so _searchEmpty matches the query that was actually
-        // sent, even if the text box changes during the request.
-        var searchEmpty = string.IsNullOrWhiteSpace(_searchQuery);
+        // These are captured before the await, so the local filter and _searchEmpty match the query
+        // that was actually sent, even if the text box changes during the request.
+        var searchQuery = _searchQuery;
+        var searchEmpty = string.IsNullOrWhiteSpace(searchQuery);
 
         try
         {
-            SteamUGC.SetSearchText(handle, _searchQuery);
+            SteamUGC.SetSearchText(handle, searchQuery);
             SteamUGC.SetReturnLongDescription(handle, true);
             SteamUGC.SetLanguage(handle, MapLanguage(MyLanguage.CurrentLanguage));
 
@@ -348,8 +349,8 @@ public class ModListComponent : IRenderComponent
                 var name = details.m_rgchTitle;
                 // The title is also filtered locally, case-insensitively. An empty query keeps
                 // every result.
-                if (!string.IsNullOrEmpty(_searchQuery) &&
-                    !name.Contains(_searchQuery, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(searchQuery) &&
+                    !name.Contains(searchQuery, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 // Every result Id comes from _mods, which is built from the same whitelist, so the
