@@ -89,7 +89,7 @@ public class ModListComponent : IRenderComponent
             if(!ImGui.Begin("Mod List", ref _visible))
                 return;
         
-            ImGui.InputText($"##searchbox", ref _searchQuery, 256);
+            ImGui.InputText("##searchbox", ref _searchQuery, 256);
             ImGui.SameLine();
             if (ImGui.Button("Search"))
             {
@@ -189,7 +189,7 @@ public class ModListComponent : IRenderComponent
                 ImGui.Text(_selected.Name);
                 ImGui.Separator();
 
-                if (_selected.ThubmnailTask
+                if (_selected.ThumbnailTask
                     is { IsCompletedSuccessfully: true, Result: not null } thumbnailPathTask)
                 {
                     var img = _imageService.GetFromPath(thumbnailPathTask.Result);
@@ -208,13 +208,13 @@ public class ModListComponent : IRenderComponent
 
                 if (ImGui.BeginTabBar("##ModViewTabs"))
                 {
-                    if (!string.IsNullOrEmpty(_selected.Description) && ImGui.BeginTabItem($"Description"))
+                    if (!string.IsNullOrEmpty(_selected.Description) && ImGui.BeginTabItem("Description"))
                     {
                         ImGui.TextWrapped(_selected.Description);
                         ImGui.EndTabItem();
                     }
 
-                    if (ImGui.BeginTabItem($"Mod Description"))
+                    if (ImGui.BeginTabItem("Mod Description"))
                     {
                         var modDesc = string.IsNullOrEmpty(_selected.ModDescription)
                             ? "Nothing."
@@ -243,9 +243,9 @@ public class ModListComponent : IRenderComponent
                         ImGui.EndTabItem();
                     }
 
-                    if (ImGui.BeginTabItem($"Details"))
+                    if (ImGui.BeginTabItem("Details"))
                     {
-                        ImGui.TextLinkOpenURL($"Mod URL", _selected.Url);
+                        ImGui.TextLinkOpenURL("Mod URL", _selected.Url);
                         ImGui.Text("Author:");
                         ImGui.SameLine();
                         ImGui.TextWrapped(_selected.Author);
@@ -270,10 +270,10 @@ public class ModListComponent : IRenderComponent
             if (_selected != null)
             {
                 // The set is changed in place, then assigned back through Save.
-                var type = Installed.Contains(_selected.Id);
-                if (ImGui.Button(type ? "Uninstall" : "Install"))
+                var installed = Installed.Contains(_selected.Id);
+                if (ImGui.Button(installed ? "Uninstall" : "Install"))
                 {
-                    if (type)
+                    if (installed)
                         Installed.Remove(_selected.Id);
                     else
                         Installed.Add(_selected.Id);
@@ -291,7 +291,7 @@ public class ModListComponent : IRenderComponent
     }
 
     /// <summary>
-    /// ThubmnailTask starts during refresh and is only checked when drawing. The image appears once
+    /// ThumbnailTask starts during refresh and is only checked when drawing. The image appears once
     /// the task has completed with a path.
     /// </summary>
     private record ModItem(
@@ -304,7 +304,7 @@ public class ModListComponent : IRenderComponent
         long Created,
         long Updated,
         string Author,
-        Task<string?> ThubmnailTask,
+        Task<string?> ThumbnailTask,
         bool Hidden);
 
     private void Save()
