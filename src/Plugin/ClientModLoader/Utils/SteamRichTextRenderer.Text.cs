@@ -27,8 +27,8 @@ public static partial class SteamRichTextRenderer
             _spoilerStates = new bool[text.AsSpan().Count("[spoiler]")];
         }
 
-        Span<FormattingType> stack = stackalloc FormattingType[Header3FontScale + 1];
-        Span<int> spoilerIds = stackalloc int[Header3FontScale + 1];
+        Span<FormattingType> stack = stackalloc FormattingType[MaxDepth + 1];
+        Span<int> spoilerIds = stackalloc int[MaxDepth + 1];
         var ctx = new Context(stack, _spoilerStates, imageService) { SpoilerIds = spoilerIds };
         try
         {

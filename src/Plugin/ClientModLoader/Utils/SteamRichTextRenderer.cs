@@ -9,6 +9,7 @@ public static partial class SteamRichTextRenderer
     const int Header1FontScale = 24;
     const int Header2FontScale = 20;
     const int Header3FontScale = 16;
+    const int MaxDepth = 16;
         
     /// <summary>
     /// Renders a span of Steam rich text, recursing into tagged inner content; ctx carries the
@@ -449,7 +450,7 @@ public static partial class SteamRichTextRenderer
             var type = _stackSpan[_stackCount];
             Formatting &= ~type;
             // A None entry changes no ImGui state, so nothing else is undone.
-            if (type == 0) return;
+            if (type == FormattingType.None) return;
             switch (type)
             {
                 case > FormattingType.None and <= FormattingType.Italic:
@@ -469,8 +470,7 @@ public static partial class SteamRichTextRenderer
 
         public void Enter()
         {
-            // The depth limit reuses Header3FontScale, which is 16.
-            if (_depth++ >= Header3FontScale)
+            if (_depth++ >= MaxDepth)
                 throw new Exception("Too nested");
         }
 
