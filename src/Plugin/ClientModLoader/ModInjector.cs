@@ -50,31 +50,31 @@ static class ModInjector
 
         try
         {
-            var steamMods = __state.Select(b => b.PublishedFileId).ToImmutableHashSet();
-            var injectedSteamMods = mods.Where(b => b.PublishedFileId != 0).ToImmutableDictionary(b => b.PublishedFileId);
+            var worldModIds = __state.Select(b => b.PublishedFileId).ToImmutableHashSet();
+            var downloadedSteamMods = mods.Where(b => b.PublishedFileId != 0).ToImmutableDictionary(b => b.PublishedFileId);
 
             // Configured mods that the world does not already list, keyed by id.
-            var steamModDependencies = mods
+            var injectedMods = mods
                 .IntersectBy(Mods, b => b.PublishedFileId)
-                .ExceptBy(steamMods, b => b.PublishedFileId)
+                .ExceptBy(worldModIds, b => b.PublishedFileId)
                 .ToDictionary(b => b.PublishedFileId);
-            // Add dependencies that are injected Steam mods...
-            foreach (var dependencyId in steamModDependencies.Values
+            // ...and their dependencies that the world does not list, from the downloaded mods.
+            foreach (var dependencyId in injectedMods.Values
                          .SelectMany(b => b.GetModData().Dependencies).Distinct().ToArray())
             {
-                if (steamMods.Contains(dependencyId))
+                if (worldModIds.Contains(dependencyId))
                     continue;
                 // If a dependency is not in the downloaded list, the indexer throws
                 // KeyNotFoundException, which is logged and rethrown below.
-                steamModDependencies.TryAdd(dependencyId, injectedSteamMods[dependencyId]);
+                injectedMods.TryAdd(dependencyId, downloadedSteamMods[dependencyId]);
             }
             // Filled items are kept so later AppendToList calls add full data instead of bare
             // stubs.
-            AdditionalFilledModItems.AddRange(steamModDependencies.Values);
+            AdditionalFilledModItems.AddRange(injectedMods.Values);
 
             // Local mods have id 0, so they are matched by name; workshop mods are matched by id
             // and service.
-            foreach (var mod in mods.Where(b => !steamModDependencies.ContainsKey(b.PublishedFileId)))
+            foreach (var mod in mods.Where(b => !injectedMods.ContainsKey(b.PublishedFileId)))
             {
                 // Copy mod properties like basic version, but without data to make Steam engine happy
                 var same = __state.FindIndex(b => mod.PublishedFileId != 0
